@@ -13,7 +13,7 @@ enum ApplyOutcome
     /// <summary>
     /// Reaches UpdateForm's default branch, which offers Try again.
     /// </summary>
-    Broken = 3,
+    NoApp = 3,
 }
 
 /// <summary>What the program was started to do.</summary>

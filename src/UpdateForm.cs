@@ -105,7 +105,7 @@ sealed class UpdateForm : Form
                     " It is installed the next time you choose Restart to update in Octopus, or when you sign in to Windows.";
                 close.Visible = true;
                 break;
-            // This branch covers Broken and any other value, and making Try again the accept
+            // This branch covers NoApp and any other value, and making Try again the accept
             // button means Enter retries.
             default:
                 title.Text = "Octopus could not be updated";
