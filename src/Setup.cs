@@ -352,7 +352,7 @@ internal static class Setup
     /// it.</summary>
     public static bool ReplaceSelf(Channel channel, Options options, Progress progress, CancellationToken cancel)
     {
-        var own = System.Reflection.Assembly.GetEntryAssembly()!.Location;
+        var own = System.Reflection.Assembly.GetExecutingAssembly().Location;
         var self = Path.Combine(options.DataDir, ExeName);
         var old = Path.Combine(options.DataDir, "OctopusSetup.old.exe");
         try { if (File.Exists(old)) File.Delete(old); } // the previous self-update's leftover
@@ -405,7 +405,7 @@ internal static class Setup
 
     private static void Register(Options options, AppInstall? app, string layerVersion)
     {
-        var self = System.Reflection.Assembly.GetEntryAssembly()!.Location;
+        var self = System.Reflection.Assembly.GetExecutingAssembly().Location;
         var installed = Path.Combine(options.DataDir, ExeName);
         // A run from elsewhere copies itself over the installed exe, so the registered commands
         // point at a file inside the data directory.
