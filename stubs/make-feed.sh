@@ -3,11 +3,12 @@
 # names, that --feed takes as a path, or that a plain static server on 127.0.0.1 serves
 # (python3 -m http.server -b 127.0.0.1 -d DIR 8080, then --feed http://127.0.0.1:8080/feed.json
 # --allow-http). The app's installer is the stand-in StandInApp.cs, signed with a test
-# certificate made here; the layer is stubs/layer zipped. Sizes and hashes are the files' own.
+# certificate (stubs/cert: a test root, our signer and another signer under it); the layer is
+# stubs/layer zipped. Sizes and hashes are the files' own.
 #   bash stubs/make-feed.sh DIR [APP_VERSION [LAYER_VERSION]]
 # SETUP_EXE and SETUP_VERSION, when set, add a `setup` entry offering that OctopusSetup.exe.
-# The test root that signs is trusted once per machine with:
-#   certmgr -add -c -m Trust stubs/build/test-root.cer
+# The test root is trusted once per machine, as .ci/run does:
+#   certmgr -add -c -m Trust stubs/cert/test-root.pem
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$1"
@@ -17,25 +18,11 @@ layer=${3:-1.0}
 build=$here/build
 mkdir -p "$build"
 
-if [ ! -f "$build/test-root.cer" ]; then
-  # A test root and two code-signing certificates under it: ours, and another signer's.
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Octopus Test Root" \
-    -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign \
-    -keyout "$build/test-root.key" -out "$build/test-root.pem" 2>/dev/null
-  openssl x509 -in "$build/test-root.pem" -outform der -out "$build/test-root.cer"
-  for who in signer:"Octopus Test Signing" other:"Other Test Signing"; do
-    name=${who%%:*}
-    openssl req -newkey rsa:2048 -nodes -subj "/CN=${who#*:}" -keyout "$build/$name.key" -out "$build/$name.csr" 2>/dev/null
-    printf 'basicConstraints=CA:FALSE\nkeyUsage=digitalSignature\nextendedKeyUsage=codeSigning\n' > "$build/$name.ext"
-    openssl x509 -req -in "$build/$name.csr" -CA "$build/test-root.pem" -CAkey "$build/test-root.key" \
-      -CAcreateserial -days 3650 -extfile "$build/$name.ext" -out "$build/$name.pem" 2>/dev/null
-  done
-fi
 [ "$build/StandInApp.exe" -nt "$here/StandInApp.cs" ] || mcs -nologo -out:"$build/StandInApp.exe" "$here/StandInApp.cs"
 
 installer=Octopus-$app-win-x64.exe
 rm -f "$out/$installer"
-osslsigncode sign -certs "$build/signer.pem" -key "$build/signer.key" -h sha256 \
+osslsigncode sign -certs "$here/cert/signer.pem" -key "$here/cert/signer.key" -h sha256 \
   -in "$build/StandInApp.exe" -out "$out/$installer" >/dev/null
 
 zip=octopus-layer-$layer.zip
