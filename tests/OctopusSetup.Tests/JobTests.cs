@@ -55,8 +55,7 @@ public class JobTests
         Assert.Equal(1, code);
         Assert.Equal("{\"event\":\"error\",\"message\":\"--metered takes yes or no, not maybe\"}", Json.Write(Json.ParseObject(output.Trim())));
 
-        var app = Path.Combine(Support.TempDir(), "Octopus.exe");
-        File.Copy(Path.Combine(Support.Repo, "stubs", "build", "StandInApp.exe"), app);
+        var app = Support.StandInApp();
         (code, _, _) = Support.Run(home, "--update", "--wait-for", "0", "--relaunch", "--quiet", "--skip-app", "--app-exe", app);
         Assert.Equal(1, code);
         Assert.True(Support.Eventually(() => File.Exists(Path.Combine(Path.GetDirectoryName(app)!, "launches.log"))));
@@ -229,8 +228,7 @@ public class JobTests
         var home = Support.TempDir();
         var data = Support.TempDir();
         Setup.Install(Options.Parse(new[] { "--feed", feed, "--home", home, "--data-dir", data, "--skip-app", "--no-register" }), new Progress(_ => { }), CancellationToken.None);
-        var app = Path.Combine(Support.TempDir(), "Octopus.exe");
-        File.Copy(Path.Combine(Support.Repo, "stubs", "build", "StandInApp.exe"), app);
+        var app = Support.StandInApp();
         var options = Options.Parse(new[] { "--update", "--wait-for", "999999", "--relaunch", "--skip-app", "--app-exe", app,
             "--feed", Support.MakeFeed("1.0.0", "1.2"), "--home", home, "--data-dir", data, "--no-register" });
         var code = -1;

@@ -45,6 +45,15 @@ internal static class Support
         return Path.Combine(dir, "feed.json");
     }
 
+    /// <summary>The stand-in app as an Octopus.exe of its own, outside any install.</summary>
+    public static string StandInApp()
+    {
+        MakeFeed(); // builds stubs/build/StandInApp.exe
+        var app = Path.Combine(TempDir(), "Octopus.exe");
+        File.Copy(Path.Combine(Repo, "stubs", "build", "StandInApp.exe"), app);
+        return app;
+    }
+
     /// <summary>mono OctopusSetup.exe ARGS, with HOME set and the stubs on PATH.</summary>
     public static (int Code, string Out, string Err) Run(string home, params string[] args) => RunExe(Exe, home, args);
 
