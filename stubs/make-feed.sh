@@ -8,7 +8,7 @@
 #   bash stubs/make-feed.sh DIR [APP_VERSION [LAYER_VERSION]]
 # SETUP_EXE and SETUP_VERSION, when set, add a `setup` entry offering that OctopusSetup.exe.
 # The test root is trusted once per machine, as .ci/run does:
-#   certmgr -add -c -m Trust stubs/cert/test-root.pem
+#   certmgr -add -c -m Trust stubs/cert/test-root.cer
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$1"
