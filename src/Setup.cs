@@ -287,8 +287,6 @@ internal static class Setup
         // When a newer bootstrapper was put in place and started, this run stops and the new
         // process carries on with the same update.
         if (SelfUpdate(channel, options, progress, cancel)) return UpdateResult.Done;
-        LeaveFormerHost(state, options.DataDir, quiet: true);
-        var home = HomeOf(options, state);
         AppInstall? app = null;
         if (!skipApp)
         {
@@ -297,6 +295,8 @@ internal static class Setup
             // older one that is open defers.
             if (app is null || SemVer.Compare(app.Version, channel.App.Version) < 0) app = EnsureApp(channel, options.DataDir, progress, cancel, quiet: true);
         }
+        LeaveFormerHost(state, options.DataDir, quiet: true); // only once Octopus's own app is in place
+        var home = HomeOf(options, state);
         LayerFiles? layer;
         // A newer feed layer is fetched; with no recorded layer the comparison uses 0, so any feed
         // version counts as newer.

@@ -267,11 +267,20 @@ public class JobTests
         var data = Support.TempDir();
         var layer = LayerFiles.Open(Path.Combine(Path.GetDirectoryName(feed)!, "octopus-layer-1.0.zip"));
         Layer.Apply(layer, former, data, new List<string>(), new List<string>());
-        File.WriteAllText(Path.Combine(data, "state.json"), Json.Write(new JsonObject
+        void Record(bool skipDsh) => File.WriteAllText(Path.Combine(data, "state.json"), Json.Write(new JsonObject
         {
             ["feed"] = new Uri(feed).AbsoluteUri, ["dshHome"] = former.Root, ["layer"] = "1.0", ["domain"] = "octopus.test",
-            ["plugins"] = new List<object> { "@octopus/hello" }, ["skipDsh"] = true,
+            ["plugins"] = new List<object> { "@octopus/hello" }, ["skipDsh"] = skipDsh,
         }));
+        // While Octopus's own app fails to install, the layer stays in the former host.
+        Record(skipDsh: false);
+        var broken = Support.MakeFeed();
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(broken)!, "Octopus-1.0.0-win-x64.exe"), "not the installer");
+        Assert.Equal(1, Support.Run(Support.TempDir(), "--update", "--quiet", "--feed", broken, "--home", home, "--data-dir", data, "--no-register").Code);
+        Assert.True(Directory.Exists(former.PluginDir("@octopus/hello")));
+        Assert.Equal(former.Root, State.Load(data)!.FormerHome);
+
+        Record(skipDsh: true);
         var result = Setup.Update(Options.Parse(new[] { "--update", "--quiet", "--home", home, "--data-dir", data, "--no-register" }), new Progress(_ => { }), CancellationToken.None);
         Assert.Equal(UpdateResult.Done, result);
         Assert.Equal("[]\n", File.ReadAllText(former.ProfilePatch));
