@@ -290,11 +290,12 @@ namespace Octopus.Setup
         {
             Row With(List<string> s) { return new Row { Key = theirs.Key, Lines = s }; }
             // Three places in the new row's key.Under scope are tried in order. The first is an
-            // existing block-style Authorization line, rewritten at its own indentation. The
-            // second is a bare "headers:" line, with Authorization inserted directly under it two
-            // spaces deeper. The third is the key.After field, with a new headers block inserted
-            // after its deeper-indented lines. If the member's row has no value, the new row is
-            // returned unchanged.
+            // existing block-style Authorization line, rewritten at its own indentation, its
+            // continuation lines dropped. The second is a "headers:" line: a bare one gets
+            // Authorization inserted directly under it two spaces deeper, a flow-style one
+            // ({…}) gets it first inside the braces, in place of any there. The third is the
+            // key.After field, with a new headers block inserted after its deeper-indented lines.
+            // If the member's row has no value, the new row is returned unchanged.
             var authorization = Authorization(mine.Lines, key.Under);
             if (authorization == null) return theirs;
             // Works on a copy, so the new row is left untouched when no place is found.
@@ -306,6 +307,7 @@ namespace Octopus.Setup
                 if (m.Success)
                 {
                     lines[i] = m.Groups[1].Value + "Authorization: " + authorization;
+                    while (i + 1 < to && IsContent(lines[i + 1]) && Indent(lines[i + 1]) > m.Groups[1].Value.Length) { lines.RemoveAt(i + 1); to--; }
                     return With(lines);
                 }
             }
@@ -315,6 +317,13 @@ namespace Octopus.Setup
                 if (m.Success)
                 {
                     lines.Insert(i + 1, m.Groups[1].Value + "  Authorization: " + authorization);
+                    return With(lines);
+                }
+                m = Regex.Match(lines[i], @"^(\s+headers\s*:\s*\{)(.*)$");
+                if (m.Success)
+                {
+                    var rest = Regex.Replace(m.Groups[2].Value, @"^\s*Authorization\s*:[^,}]*,?\s*|,\s*Authorization\s*:[^,}]*", "").TrimStart();
+                    lines[i] = m.Groups[1].Value + "Authorization: " + authorization + (rest.StartsWith("}") ? "" : ", ") + rest;
                     return With(lines);
                 }
             }

@@ -162,6 +162,20 @@ public class RuleTests
     }
 
     [Fact]
+    public void Key_row_update_with_flow_style_headers_takes_the_members_sign_in_into_its_braces()
+    {
+        var keyRows = new List<KeyRow> { new() { Id = "api", Under = "request", After = "url" } };
+        const string written = "- id: api\n  request:\n    url: v1\n";
+        var signedIn = PatchBlock.MergeYaml(null, written, null, "1.0", keyRows, new List<string>())
+            .Replace("    url: v1\n", "    url: v1\n    headers:\n      Authorization: Bearer mine\n");
+        foreach (var headers in new[] { "{Content-Type: json}", "{Content-Type: json, Authorization: none}" })
+        {
+            var merged = PatchBlock.MergeYaml(signedIn, "- id: api\n  request:\n    url: v2\n    headers: " + headers + "\n", written, "1.1", keyRows, new List<string>());
+            Assert.Contains("\n    url: v2\n    headers: {Authorization: Bearer mine, Content-Type: json}\n# <<< Octopus layer\n", merged);
+        }
+    }
+
+    [Fact]
     public void Signature_of_the_installer_is_valid_and_an_altered_or_foreign_one_is_refused()
     {
         var installer = Path.Combine(Path.GetDirectoryName(Support.MakeFeed())!, "Octopus-1.0.0-win-x64.exe");
