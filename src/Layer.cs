@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -109,7 +110,7 @@ namespace Octopus.Setup
                     // a backup made in the same second.
                     var backup = Path.Combine(dataDir, "backup",
                         Path.GetFileName(Path.GetDirectoryName(path)) + "-" +
-                        Path.GetFileName(path) + "." + DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ"));
+                        Path.GetFileName(path) + "." + DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture));
                     Directory.CreateDirectory(Path.GetDirectoryName(backup));
                     File.Copy(path, backup, true);
                     ours = PatchBlock.WithoutRows(ours, collisions);

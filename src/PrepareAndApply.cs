@@ -11,6 +11,7 @@ namespace Octopus.Setup
 {
     using System;
     using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Threading;
@@ -36,7 +37,7 @@ namespace Octopus.Setup
                 // The enum name is lowercased, so Deferred is written as deferred, the same word
                 // the done line uses.
                 o["result"] = outcome.ToString().ToLowerInvariant();
-                o["at"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                o["at"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
                 o["message"] = message;
                 // Versions are read again after the apply, so they show what is installed now. The
                 // app version is null when the app is skipped or not found.
@@ -65,7 +66,7 @@ namespace Octopus.Setup
 
         private static string Now()
         {
-            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -33,7 +34,7 @@ internal static class Setup
     /// <summary>
     /// Same UTC format as the log stamps, used for every timestamp in state.json.
     /// </summary>
-    private static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+    private static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
     /// <summary>Where Octopus's home is: the folder the window edits, so the updater and the app
     /// agree by construction.</summary>

@@ -47,7 +47,7 @@ internal static class Log
 
     private static void Write(string level, string line)
     {
-        var stamped = $"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ} {level} {line}";
+        var stamped = FormattableString.Invariant($"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ} {level} {line}");
         // The lock keeps lines from threads of one process whole and in order; other processes are
         // handled by the retry below.
         lock (Gate)
