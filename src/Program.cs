@@ -126,7 +126,7 @@ internal static class Program
             switch (options.Mode)
             {
                 case Mode.Install: Setup.Install(options, progress, CancellationToken.None); break;
-                case Mode.Uninstall: Setup.Uninstall(options, progress); break;
+                case Mode.Uninstall: Setup.Uninstall(options, progress, CancellationToken.None); break;
                 case Mode.FetchApp:
                     // This usage error is thrown inside the try, so it is logged and exits 1 like
                     // any other failure.

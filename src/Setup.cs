@@ -435,7 +435,7 @@ internal static class Setup
 
     // --------------------------------------------------------------- removal
 
-    public static void Uninstall(Options options, Progress progress)
+    public static void Uninstall(Options options, Progress progress, CancellationToken cancel)
     {
         var state = State.Load(options.DataDir);
         var skipApp = options.SkipApp || state?.SkipApp is true;
@@ -444,6 +444,7 @@ internal static class Setup
         if (!skipApp && App.IsRunning()) throw new UserActionException("Octopus is open. Quit it (also from the tray icon), then try again.");
         if (state?.FormerHome is not null && App.FormerHostIsRunning())
             throw new UserActionException("DeepSeek Harness is open. Quit it (also from the tray icon), then try again.");
+        cancel.ThrowIfCancellationRequested(); // a cancel, too, leaves everything in place; once removing, it runs to the end
         progress.Step("Removing Octopus");
         // schema 1 can still hold the layer in the other app after a declined transfer
         var home = state?.FormerHome is not null ? new OctopusHome(state.FormerHome) : HomeOf(options, state);

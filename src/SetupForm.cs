@@ -128,7 +128,7 @@ sealed class SetupForm : Form
                 // A false result from Program.Locked becomes a UserActionException, so it shows as
                 // a plain message with Try again and no log path.
                 if (!Program.Locked(options.DataDir, Program.LockWait,
-                    () => { if (Removing) Setup.Uninstall(options, progress); else Setup.Install(options, progress, token); }))
+                    () => { if (Removing) Setup.Uninstall(options, progress, token); else Setup.Install(options, progress, token); }))
                 {
                     throw new UserActionException("Another Octopus Setup or Octopus update is running. Wait for it to finish, then press Try again.");
                 }
