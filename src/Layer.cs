@@ -120,8 +120,8 @@ namespace Octopus.Setup
             }
 
             // Null on the first apply, before any base copy has been written.
-            var basePath_ = File.Exists(basePath) ? File.ReadAllText(basePath, Encoding.UTF8) : null;
-            var block = PatchBlock.MergeYaml(ours, theirs, basePath_, version, keyRows, notes);
+            var baseText = File.Exists(basePath) ? File.ReadAllText(basePath, Encoding.UTF8) : null;
+            var block = PatchBlock.MergeYaml(ours, theirs, baseText, version, keyRows, notes);
             WriteIfChanged(path, ours, block);
             WriteAtomic(basePath, theirs);      // the layer as it stands, so removal can take out what moved
         }
@@ -135,10 +135,10 @@ namespace Octopus.Setup
             var ours = ReadOrNull(home.HomePatch);
             if (ours != null && PatchBlock.HasYamlBlock(ours))     // a file this tool never wrote a block into isn't ours to touch
                 WriteIfChanged(home.HomePatch, ours, PatchBlock.RemoveYaml(ours));
-            var basePath_ = Base(dataDir, "home.yml");
+            var basePath = Base(dataDir, "home.yml");
             // Deleting the base means a later layer that does carry a home patch merges with no
             // base.
-            if (File.Exists(basePath_)) File.Delete(basePath_);
+            if (File.Exists(basePath)) File.Delete(basePath);
         }
 
         static void WriteIfChanged(string path, string existing, string text)
