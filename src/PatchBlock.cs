@@ -392,7 +392,7 @@ namespace Octopus.Setup
             var merged = new List<Row>();
             foreach (var entry in theirs.Rows)
             {
-                mineByKey.TryGetValue(entry.Key, out var line);
+                mineByKey.TryGetValue(entry.Key, out var fromFile);
                 Row fromBase = null;
                 baseByKey?.TryGetValue(entry.Key, out fromBase);
                 // For each new row, in order: if the file lacks it, the new row goes in; if the
@@ -400,9 +400,9 @@ namespace Octopus.Setup
                 // the base, or equals the new row, the new row goes in. With base T0, file T0 and
                 // update T1 the result is T1; with file T2 and update T0 it is T2. Without a base,
                 // only an equal row avoids the both-changed case.
-                if (line == null) { merged.Add(entry); continue; }
-                if (fromBase != null && entry.Text == fromBase.Text) { merged.Add(line); continue; }
-                if ((fromBase != null && line.Text == fromBase.Text) || line.Text == entry.Text)
+                if (fromFile == null) { merged.Add(entry); continue; }
+                if (fromBase != null && entry.Text == fromBase.Text) { merged.Add(fromFile); continue; }
+                if ((fromBase != null && fromFile.Text == fromBase.Text) || fromFile.Text == entry.Text)
                 {
                     merged.Add(entry);
                     continue;
@@ -410,7 +410,7 @@ namespace Octopus.Setup
                 // Both sides changed it: the Authorization value of a key row is carried into
                 // the version the layer brings; everything else the member had is replaced.
                 var key = keyRows.FirstOrDefault(k => "id:" + k.Id == entry.Key);
-                merged.Add(key == null ? entry : Carry(entry, line, key, notes));
+                merged.Add(key == null ? entry : Carry(entry, fromFile, key, notes));
                 if (key == null) notes.Add(entry.Key + ": changed in the file and by the update; the update's version replaces it");
             }
             var theirKeys = new HashSet<string>(theirs.Rows.Select(r => r.Key));
@@ -418,10 +418,10 @@ namespace Octopus.Setup
             // Without a base, every file row the update does not bring is kept below the block.
             foreach (var entry in mine.Where(r => !theirKeys.Contains(r.Key)))
             {
-                if (baseByKey != null && baseByKey.TryGetValue(entry.Key, out var base_))
+                if (baseByKey != null && baseByKey.TryGetValue(entry.Key, out var baseRow))
                 {
                     // It was in the last-written block, and the update has called it off.
-                    if (base_.Text != entry.Text) notes.Add(entry.Key + ": the update drops this row, with the changes made to it");
+                    if (baseRow.Text != entry.Text) notes.Add(entry.Key + ": the update drops this row, with the changes made to it");
                     continue;
                 }
                 notes.Add(entry.Key + ": not written by Octopus; it moves below the Octopus block");
@@ -490,20 +490,20 @@ namespace Octopus.Setup
 
         public static string MergeMarkdown(string existing, string theirs, string version)
         {
-            var block0 = new List<string> { MarkdownBeginLine(version) };
+            var block = new List<string> { MarkdownBeginLine(version) };
             // Nothing from the old block is kept; the new text goes in whole between the markers.
-            block0.AddRange(Lines(theirs));
-            block0.Add(MarkdownEndLine);
-            if (existing == null) return Join(block0);
+            block.AddRange(Lines(theirs));
+            block.Add(MarkdownEndLine);
+            if (existing == null) return Join(block);
             var located = Find(Lines(existing), MarkdownBegin, MarkdownEnd);
             // A block found is replaced in place; an unclosed one is replaced down to the end of
             // the file, since After is empty. Otherwise the block is appended after one blank
             // line, as MergeYaml does.
-            if (located.Found) return Join(located.Before.Concat(block0).Concat(located.After));
+            if (located.Found) return Join(located.Before.Concat(block).Concat(located.After));
             var before = located.Before.ToList();
             while (before.Count > 0 && before[before.Count - 1].Trim().Length == 0) before.RemoveAt(before.Count - 1);
             if (before.Count > 0) before.Add("");
-            return Join(before.Concat(block0));
+            return Join(before.Concat(block));
         }
 
         public static string RemoveMarkdown(string existing)
