@@ -381,16 +381,16 @@ namespace Octopus.Setup
                 layerFiles = Setup.OpenLayer(layerPath, staged.Layer.Version, null);
             }
 
-            AppInstall here = null;
+            AppInstall app = null;
             if (!skipApp)
             {
-                here = App.Find();
-                // With no app found, the staged app is installed; here then holds the newly
+                app = App.Find();
+                // With no app found, the staged app is installed; app then holds the newly
                 // installed app for the layer step.
-                if (staged.App != null && (here == null || SemVer.Compare(here.Version, staged.App.Version) < 0))
+                if (staged.App != null && (app == null || SemVer.Compare(app.Version, staged.App.Version) < 0))
                 {
                     string path = Staged.Verified(options.DataDir, staged.App);
-                    here = Setup.InstallApp(path, staged.App.Version, staged.App.Signer, here, progress, true);
+                    app = Setup.InstallApp(path, staged.App.Version, staged.App.Signer, app, progress, true);
                 }
             }
 
@@ -404,7 +404,7 @@ namespace Octopus.Setup
                     throw new DeferredException("Octopus was opened before its update was done, so the update waits.");
                 }
 
-                Setup.ApplyLayer(layerFiles, Setup.HomeOf(options, state), options, state, here, progress);
+                Setup.ApplyLayer(layerFiles, Setup.HomeOf(options, state), options, state, app, progress);
 
                 // the checked archive is kept with the installed layers
                 string cached = Path.Combine(options.DataDir, "layers", Path.GetFileName(layerPath));
@@ -423,7 +423,7 @@ namespace Octopus.Setup
             // Reached only when every step succeeded. Any exception above leaves the staged record
             // for another try, except a failed check, which has already cleared it.
             Staged.Clear(options.DataDir);
-            Log.Info("the update is installed: app " + (here?.Version ?? "not handled here") + ", layer " + state.Layer);
+            Log.Info("the update is installed: app " + (app?.Version ?? "not handled here") + ", layer " + state.Layer);
             return ApplyOutcome.Updated;
         }
 
@@ -670,9 +670,8 @@ namespace Octopus.Setup
         // Opens Octopus again, at most once, unless the update was deferred or there is no app to open.
         public void Reopen()
         {
-            bool done = this.reopened || !this.options.Relaunch ||
-                        this.Outcome == ApplyOutcome.Deferred || this.Outcome == ApplyOutcome.NoApp;
-            if (done)
+            if (this.reopened || !this.options.Relaunch ||
+                this.Outcome == ApplyOutcome.Deferred || this.Outcome == ApplyOutcome.NoApp)
             {
                 return;
             }
