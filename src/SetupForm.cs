@@ -47,7 +47,6 @@ sealed class SetupForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
-        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (ArgumentException) { }
 
         title.SetBounds(24, 18, 472, 34);
         title.Font = new Font("Segoe UI Semibold", 15f);
